@@ -117,7 +117,8 @@ namespace RoR2
             var baked = new RuntimeSkin();
             foreach (var b in baseSkins ?? Array.Empty<SkinDef>())
             {
-                if (b.runtimeSkin == null) yield return b.BakeAsync();
+                if (b.runtimeSkin == null)
+                    for (var inner = b.BakeAsync(); inner.MoveNext();) yield return inner.Current;
                 foreach (var kv in b.runtimeSkin.materials) baked.materials[kv.Key] = kv.Value;
                 foreach (var kv in b.runtimeSkin.meshes) baked.meshes[kv.Key] = kv.Value;
             }
