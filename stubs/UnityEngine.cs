@@ -13,7 +13,6 @@ namespace UnityEngine
         public virtual string name { get; set; }
         bool destroyed;
         public static implicit operator bool(Object o) => (object)o != null && !o.destroyed;
-        public override string ToString() => name;
 
         /// <summary>Destroys at once: a GameObject with its children and components; OnDestroy runs on behaviours.</summary>
         public static void Destroy(Object o)
@@ -86,8 +85,6 @@ namespace UnityEngine
             get => parentTransform;
             set { parentTransform?.children.Remove(this); parentTransform = value; value?.children.Add(this); }
         }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         /// <summary>Finds a descendant by a slash-separated path of child names.</summary>
         public Transform Find(string path)
@@ -168,10 +165,8 @@ namespace UnityEngine
             keywords = new HashSet<string>(source.keywords);
         }
         public void SetTexture(string property, Texture value) => properties[property] = value;
-        public Texture GetTexture(string property) => properties.TryGetValue(property, out var v) ? v as Texture : null;
         public void SetColor(string property, Color value) => properties[property] = value;
         public void SetFloat(string property, float value) => properties[property] = value;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
     }
 
@@ -260,14 +255,11 @@ namespace UnityEngine
     public sealed class Animator : Component
     {
         readonly List<(string name, float weight, AnimatorStateInfo state)> layers = new List<(string, float, AnimatorStateInfo)>();
-        public int layerCount => layers.Count;
 
         /// <summary>Host-side: gives the animator its layers, each of weight 1.</summary>
         public void SetLayers(params string[] names) { layers.Clear(); foreach (var n in names) layers.Add((n, 1f, default)); }
         public int GetLayerIndex(string layerName) => layers.FindIndex(l => l.name == layerName);
-        public string GetLayerName(int layer) => layers[layer].name;
         public float GetLayerWeight(int layer) => layers[layer].weight;
-        public void SetLayerWeight(int layer, float weight) => layers[layer] = (layers[layer].name, weight, layers[layer].state);
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => layers[layer].state;
         public void Play(string stateName, int layer, float normalizedTime) =>
             layers[layer] = (layers[layer].name, layers[layer].weight, new AnimatorStateInfo { shortNameHash = StringToHash(stateName), normalizedTime = normalizedTime });
