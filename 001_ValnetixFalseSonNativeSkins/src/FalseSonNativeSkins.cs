@@ -55,20 +55,20 @@ public sealed class FalseSonNativeSkins : BaseUnityPlugin {
       // Refuses to run if a skin with one of the manifest ids is already in the native list, so
       // the pack is never appended twice.
       originalBody=bodyController.skins; if(originalBody.Any(s=>s&&manifest.skins.Any(e=>e.skinId==s.name)))throw new System.InvalidOperationException("Duplicate native pack registration");
-      var native=originalBody[0]; SkinDefParams natived=native.skinDefParams;
+      var native=originalBody[0]; SkinDefParams nativeParameters=native.skinDefParams;
       // The native parameters may exist only as an address, so they are loaded when the direct
       // reference is empty.
-      if(!natived && native.skinDefParamsAddress!=null && native.skinDefParamsAddress.RuntimeKeyIsValid()) yield return Load<SkinDefParams>(native.skinDefParamsAddress.RuntimeKey,v=>natived=v);
-      if(!natived) throw new System.InvalidOperationException("Native parameters unavailable");
-      var all=NativeRenderers.GetSkinRenderers<SkinnedMeshRenderer>(rootObject,true,natived);
+      if(!nativeParameters && native.skinDefParamsAddress!=null && native.skinDefParamsAddress.RuntimeKeyIsValid()) yield return Load<SkinDefParams>(native.skinDefParamsAddress.RuntimeKey,v=>nativeParameters=v);
+      if(!nativeParameters) throw new System.InvalidOperationException("Native parameters unavailable");
+      var all=NativeRenderers.GetSkinRenderers<SkinnedMeshRenderer>(rootObject,true,nativeParameters);
       var renderers=new[]{all.Single(r=>r.name=="FalseSon_Body"),all.Single(r=>r.name=="L_FalseSon_Weapon")}; var clothRenderer=all.Single(r=>r.name=="FalseSon_Cloth");
       var references=new Mesh[2]; var materialRefs=new Material[2]; var info=new CharacterModel.RendererInfo[2];
       for(int i=0;i<2;i++){
-        var target=renderers[i]; var mr=natived.meshReplacements.FirstOrDefault(r=>r.renderer==target); references[i]=mr.mesh;
+        var target=renderers[i]; var mr=nativeParameters.meshReplacements.FirstOrDefault(r=>r.renderer==target); references[i]=mr.mesh;
         // When neither a direct mesh nor a valid address is set, the renderer's current mesh is
         // the reference for bind-pose checks.
         if(!references[i] && mr.meshAddress!=null && mr.meshAddress.RuntimeKeyIsValid()) yield return Load<Mesh>(mr.meshAddress.RuntimeKey,v=>references[i]=v); if(!references[i])references[i]=target.sharedMesh;
-        info[i]=natived.rendererInfos.First(r=>r.renderer==target); materialRefs[i]=info[i].defaultMaterial;
+        info[i]=nativeParameters.rendererInfos.First(r=>r.renderer==target); materialRefs[i]=info[i].defaultMaterial;
         // Same fallback order for the material: direct reference, then address, then the
         // renderer's shared material.
         if(!materialRefs[i] && info[i].defaultMaterialAddress!=null && info[i].defaultMaterialAddress.RuntimeKeyIsValid()) yield return Load<Material>(info[i].defaultMaterialAddress.RuntimeKey,v=>materialRefs[i]=v); if(!materialRefs[i])materialRefs[i]=target.sharedMaterial;
