@@ -187,8 +187,8 @@ namespace EclipsePlaytestFalseSonE3
                 motion = MotionBank.Read(stream);
             if (motion.SkinId != SkinId)
                 throw new InvalidDataException("Motion identity mismatch");
-            // Presumably Find fails when a clip is missing, which would make these two calls a
-            // check that "idle" and "death" exist before anything is built.
+            // Find throws when a clip is missing, so these two calls check that "idle" and "death"
+            // exist before anything is built.
             motion.Find("idle");
             motion.Find("death");
             Mesh mesh;
